@@ -160,7 +160,7 @@ namespace ImportUtil
             }
             try
             {
-                if ((!EmitHelp) && String.IsNullOrEmpty(TaskFile) && String.IsNullOrEmpty(ListFile) && String.IsNullOrEmpty(ATLFile) && (!InteractiveMode))
+                if ((!EmitHelp) && String.IsNullOrEmpty(TaskFile) && String.IsNullOrEmpty(ListFile) && String.IsNullOrEmpty(ATLFile) && String.IsNullOrEmpty(AML1Test) && (!InteractiveMode))
                 {
                     EmitErrorText("Nothing to do!");
                     bGo = false;
@@ -237,7 +237,7 @@ namespace ImportUtil
                         else if (!String.IsNullOrEmpty(AML1Test) && !String.IsNullOrEmpty(Password))
                         {
                             AML3TaskConverter.WriteDebugEntry("Validating hash");
-                            if (LegacyEncryption.ValidateHash(Password, AML1Test)) RetCode = AML3ConversionResult.Success;
+                            if (LegacyEncryption.ValidateHash(AML1Test, Password)) RetCode = AML3ConversionResult.Success;
                             else RetCode = AML3ConversionResult.Failure;
                         }
                         else

@@ -126,6 +126,15 @@ namespace ImportUtil.Tests
 		}
 
 		[Fact]
+		public void HashCheckAcceptsOnlyTheTextBehindTheHash()
+		{
+			string HelloHash = "2cf24dba5fb0a30e26e83b2ac5b9e29e1b161e5c1fa7425e73043362938b9824";
+
+			Assert.Equal(0, Run("", "/h", "hello", HelloHash).Code);
+			Assert.Equal(4, Run("", "/h", "other", HelloHash).Code);
+		}
+
+		[Fact]
 		public void HelpNamesTheCurrentVersion()
 		{
 			var (Code, Output) = Run("", "/?");
