@@ -17,7 +17,7 @@ namespace ImportUtil.Tests
 		static Task ReadTask(string FileName)
 		{
 			using (AML3TaskSerializer Serializer = new AML3TaskSerializer())
-				return Serializer.Deserialize(File.ReadAllText(FileName), null);
+				return Serializer.Read(new System.Uri(FileName), null);
 		}
 
 		[Fact]
