@@ -383,6 +383,8 @@ namespace ImportUtil
 					System.Threading.Thread.Sleep(15000);
 
 				Task theTask = null;
+				// A relative name does not form an absolute Uri, so take the full path (as ConvertTaskFile does).
+				TaskFile = new System.IO.FileInfo(TaskFile).FullName;
 				Uri SourceUri = new Uri(TaskFile);
 				using (ITaskReader aReader = new AML3TaskSerializer())
 				{

@@ -163,7 +163,7 @@ namespace ImportUtil
                 if ((!EmitHelp) && String.IsNullOrEmpty(TaskFile) && String.IsNullOrEmpty(ListFile) && String.IsNullOrEmpty(ATLFile) && String.IsNullOrEmpty(AML1Test) && (!InteractiveMode))
                 {
                     EmitErrorText("Nothing to do!");
-                    bGo = false;
+                    RetCode = AML3ConversionResult.InvalidParameter;
                     EmitHelp = true;
                 }
                 else
@@ -208,6 +208,7 @@ namespace ImportUtil
                                 Console.Write(OutputText);
                                 FileUtilities.Delete(OutputFile);
                             }
+                            else if (EmitFile) FileUtilities.Delete(OutputFile);
                         }
                         else if ((!String.IsNullOrEmpty(ListFile))&&(!String.IsNullOrEmpty(OutputFile)))
                         {

@@ -101,6 +101,8 @@ namespace ImportUtil.Tests
 			Assert.True(ReadTask(TaskFile).AMLIsEncrypted);
 			Assert.Equal(0, Run("", "/d", TaskFile, "/p", "pw").Code);
 			Assert.Equal(CurrentTask, File.ReadAllText(TaskFile));
+			Assert.Equal(0, Run("", "/e", Relative(TaskFile), "/p", "pw").Code);
+			Assert.True(ReadTask(TaskFile).AMLIsEncrypted);
 		}
 
 		[Fact]
