@@ -195,8 +195,8 @@ namespace ImportUtil
 
 					// A non-empty LegacyHashValue is treated below as a file needing a password,
 					// and is decrypted to become the task password.
-					ConversionResult iPlantResult = LegacyImporter.LoadAndUpgrade(InputFile, Password, Callback, out LegacyHashValue);
-					theResult = MapImporterConversionResult(iPlantResult);
+					ConversionResult ImporterResult = LegacyImporter.LoadAndUpgrade(InputFile, Password, Callback, out LegacyHashValue);
+					theResult = MapImporterConversionResult(ImporterResult);
 
 					if (theResult == AML3ConversionResult.Success)
 					{
@@ -272,12 +272,12 @@ namespace ImportUtil
 					if (SaveNewFile)
 					{
 						WriteDebugEntry("Writing output...");
-						using (ITaskWriter aReader = new AML3TaskSerializer())
+						using (ITaskWriter aWriter = new AML3TaskSerializer())
 						{
 							// Encrypts the saved task only when a password is known and
 							// KeepEncrypted is set.
 							if (!string.IsNullOrEmpty(Password) & KeepEncrypted)
-								aReader.EncryptAML(theTask, Password);
+								aWriter.EncryptAML(theTask, Password);
 
 							//As above, see comments BUG 53139 - if at all possible, get the fullname of the 
 							//output file, since an unqualified file name
@@ -288,7 +288,7 @@ namespace ImportUtil
 								OutputFile = OutputFullName;
 
 							Uri SaveAsUri = new Uri(OutputFile);
-							aReader.WriteAs(theTask, SaveAsUri);
+							aWriter.WriteAs(theTask, SaveAsUri);
 						}
 						WriteDebugEntry("Writing complete!");
 					}
@@ -400,15 +400,15 @@ namespace ImportUtil
 
 				if (!WasEncrypted)
 				{
-					using (ITaskWriter aReader = new AML3TaskSerializer())
+					using (ITaskWriter aWriter = new AML3TaskSerializer())
 					{
 						if (!string.IsNullOrEmpty(Password))
 						{
 							if (DoEncrypt)
-								aReader.EncryptAML(theTask, Password);
+								aWriter.EncryptAML(theTask, Password);
 
 							Uri SaveAsUri = new Uri(TaskFile);
-							aReader.WriteAs(theTask, SaveAsUri);
+							aWriter.WriteAs(theTask, SaveAsUri);
 						}
 						else
 							throw new TaskSerializerBadPasswordException();
