@@ -95,9 +95,7 @@ namespace ImportUtil
                     {
                         while (ArgsCounter < args.Length && !InteractiveMode)
                         {
-                            string arg;
-                            arg = args[ArgsCounter].ToLower();
-                            switch (arg)
+                            switch (args[ArgsCounter].ToLower())
                             {
                                 case "/i":
                                     {
@@ -231,8 +229,8 @@ namespace ImportUtil
                         else if ((!String.IsNullOrEmpty(ATLFile))&&(!String.IsNullOrEmpty(OutputFile)))
                         {
                             AML3TaskConverter.WriteDebugEntry("Importing ATL file");
-                            string NewAtl = string.Empty;
-                            if(AMLConverter.UpgradeATLFile(ATLFile, OutputFile, out NewAtl)) RetCode = AML3ConversionResult.Success;
+                            string ErrorText = string.Empty;
+                            if(AMLConverter.UpgradeATLFile(ATLFile, OutputFile, out ErrorText)) RetCode = AML3ConversionResult.Success;
                             else RetCode = AML3ConversionResult.Failure;
                         }
                         else if (!String.IsNullOrEmpty(AML1Test) && !String.IsNullOrEmpty(Password))
