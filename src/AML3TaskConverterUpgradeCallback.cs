@@ -45,8 +45,7 @@ namespace ImportUtil
 			AmlParam aml = AmPluginComponent.CreateParam(OriginalAML);
 			aml.Activity = activityinfo;
 
-			string UpdatedActionAML = activityinfo.GetUpdatedAML(aml, theActionUpgradeCallback);
-			return UpdatedActionAML;
+			return activityinfo.GetUpdatedAML(aml, theActionUpgradeCallback);
 		}
 
 		private string GetUpdatedAML(ActionInfo theAction, string OriginalAML)
@@ -58,9 +57,7 @@ namespace ImportUtil
 			ActivityInfo actInfo = theAction.GetActivity(aml.ActivityId);
 			aml.Activity = actInfo;
 
-			string UpdatedActionAML = actInfo.GetUpdatedAML(aml, theActionUpgradeCallback);
-			return UpdatedActionAML;
-
+			return actInfo.GetUpdatedAML(aml, theActionUpgradeCallback);
 		}
 
 		/// <summary>
