@@ -31,7 +31,7 @@ namespace ImportUtil.Tests
 
 			var (Code, Output) = Run("", Relative(Legacy));
 
-			Assert.Equal(0, Code);
+			Assert.Equal(AML3ConversionResult.Success, Code);
 			Assert.Contains("<AMNETWORK ACTIVITY=\"send\" HOST=\"server1\" />", Output);
 			Assert.Contains("<AMWAIT ACTIVITY=\"window\" TITLE=\"Notepad\" />", Output);
 			Assert.Contains("<AMDATABASE ACTIVITY=\"sql_query\" CONNECTIONTYPE=\"connection_string\"  CONNECTION=\"Dsn=x\">SELECT 1</AMDATABASE>", Output);
@@ -45,9 +45,9 @@ namespace ImportUtil.Tests
 			string Legacy = Write("protected.txt", "LEGACYTASK 10.0.0.0\nPASSWORD " + Am2("taskpw", LegacyPasswordPassphrase) + "\n<AMPING HOST=\"h\" />\n");
 			string Output = Path.Combine(Folder, "out.xml");
 
-			Assert.Equal(5, Run("", Relative(Legacy), "/o", Output, "/p", "wrong").Code);
+			Assert.Equal(AML3ConversionResult.BadPassword, Run("", Relative(Legacy), "/o", Output, "/p", "wrong").Code);
 			Assert.False(File.Exists(Output));
-			Assert.Equal(0, Run("", Relative(Legacy), "/o", Output, "/p", "taskpw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", Relative(Legacy), "/o", Output, "/p", "taskpw").Code);
 
 			Task Converted = ReadTask(Output);
 			Assert.True(Converted.AMLIsEncrypted);
@@ -59,13 +59,13 @@ namespace ImportUtil.Tests
 		public void CurrentTaskIsCopiedAsItIsAndWrittenDecryptedWithD()
 		{
 			string TaskFile = Write("task.xml", CurrentTask);
-			Assert.Equal(0, Run("", "/e", TaskFile, "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/e", TaskFile, "/p", "pw").Code);
 			string Copy = Path.Combine(Folder, "copy.xml");
 			string Plain = Path.Combine(Folder, "plain.xml");
 
-			Assert.Equal(0, Run("", Relative(TaskFile), "/o", Copy).Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", Relative(TaskFile), "/o", Copy).Code);
 			Assert.Equal(File.ReadAllText(TaskFile), File.ReadAllText(Copy));
-			Assert.Equal(0, Run("", Relative(TaskFile), "/o", Plain, "/d", "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", Relative(TaskFile), "/o", Plain, "/d", "/p", "pw").Code);
 			Assert.Equal(CurrentTask, File.ReadAllText(Plain));
 		}
 
@@ -88,7 +88,7 @@ namespace ImportUtil.Tests
 			string Atl = Write("old.atl", "LEGACYTASK 8.0.0.0\n<AMPING HOST=\"h\" />\n");
 			string NewAtl = Path.Combine(Folder, "new.atl");
 
-			Assert.Equal(0, Run("", "/a", Atl, "/o", NewAtl).Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/a", Atl, "/o", NewAtl).Code);
 			Assert.Equal("LEGACYTASK 11.0.0.0\n<AMPING HOST=\"h\" />\n", File.ReadAllText(NewAtl).Replace("\r", ""));
 		}
 
@@ -97,11 +97,11 @@ namespace ImportUtil.Tests
 		{
 			string TaskFile = Write("task.xml", CurrentTask);
 
-			Assert.Equal(0, Run("", "/e", TaskFile, "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/e", TaskFile, "/p", "pw").Code);
 			Assert.True(ReadTask(TaskFile).AMLIsEncrypted);
-			Assert.Equal(0, Run("", "/d", TaskFile, "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/d", TaskFile, "/p", "pw").Code);
 			Assert.Equal(CurrentTask, File.ReadAllText(TaskFile));
-			Assert.Equal(0, Run("", "/e", Relative(TaskFile), "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/e", Relative(TaskFile), "/p", "pw").Code);
 			Assert.True(ReadTask(TaskFile).AMLIsEncrypted);
 		}
 
@@ -109,12 +109,12 @@ namespace ImportUtil.Tests
 		public void InteractiveModeAnswersEachRequestUntilQ()
 		{
 			string TaskFile = Write("task.xml", CurrentTask);
-			Assert.Equal(0, Run("", "/e", TaskFile, "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/e", TaskFile, "/p", "pw").Code);
 			string Output = Path.Combine(Folder, "out.xml");
 
 			var (Code, Text) = Run(TaskFile + "\n" + Output + "\npw\n" + TaskFile + "\n" + Output + "\nwrong\nq\n", "/i");
 
-			Assert.Equal(0, Code);
+			Assert.Equal(AML3ConversionResult.Success, Code);
 			Assert.Equal("0\n5\n", Text.Replace("\r", ""));
 		}
 
@@ -123,8 +123,8 @@ namespace ImportUtil.Tests
 		{
 			string Missing = Path.Combine(Folder, "missing.xml");
 
-			Assert.Equal(2, Run("", Relative(Missing)).Code);
-			Assert.Equal(2, Run("", "/e", Missing, "/p", "pw").Code);
+			Assert.Equal(AML3ConversionResult.FileDoesNotExist, Run("", Relative(Missing)).Code);
+			Assert.Equal(AML3ConversionResult.FileDoesNotExist, Run("", "/e", Missing, "/p", "pw").Code);
 		}
 
 		[Fact]
@@ -132,8 +132,8 @@ namespace ImportUtil.Tests
 		{
 			string HelloHash = "2cf24dba5fb0a30e26e83b2ac5b9e29e1b161e5c1fa7425e73043362938b9824";
 
-			Assert.Equal(0, Run("", "/h", "hello", HelloHash).Code);
-			Assert.Equal(4, Run("", "/h", "other", HelloHash).Code);
+			Assert.Equal(AML3ConversionResult.Success, Run("", "/h", "hello", HelloHash).Code);
+			Assert.Equal(AML3ConversionResult.Failure, Run("", "/h", "other", HelloHash).Code);
 		}
 
 		[Fact]
@@ -141,7 +141,7 @@ namespace ImportUtil.Tests
 		{
 			var (Code, Output) = Run("", "/?");
 
-			Assert.Equal(0, Code);
+			Assert.Equal(AML3ConversionResult.Success, Code);
 			Assert.Contains("Converts AutoMate data files to v11 formats.", Output);
 		}
 	}

@@ -43,7 +43,7 @@ namespace ImportUtil.Tests
 		/// <summary>
 		/// Runs ImportUtil's Main with Args and Input as stdin; returns its exit code and stdout.
 		/// </summary>
-		protected static (int Code, string Output) Run(string Input, params string[] Args)
+		protected static (AML3ConversionResult Code, string Output) Run(string Input, params string[] Args)
 		{
 			TextWriter OldOut = Console.Out;
 			TextReader OldIn = Console.In;
@@ -52,7 +52,7 @@ namespace ImportUtil.Tests
 			{
 				Console.SetOut(Output);
 				Console.SetIn(new StringReader(Input));
-				int Code = (int)typeof(AML3TaskConverter).Assembly.EntryPoint.Invoke(null, new object[] { Args });
+				AML3ConversionResult Code = (AML3ConversionResult)typeof(AML3TaskConverter).Assembly.EntryPoint.Invoke(null, new object[] { Args });
 				return (Code, Output.ToString());
 			}
 			finally
